@@ -190,14 +190,14 @@ public class RavenDbDocumentStore : IDocumentStore
 		{
 			string query = null;
 			// The query operation may still be under construction when the event fires; this
-			// blocks the querying thread in 500 ms steps until it exists, reading the query text
-			// on each round.
+			// blocks the querying thread in 500 ms steps until it exists, then reads the query
+			// text.
 			while (e.QueryCustomization.QueryOperation == null)
 			{
 				_log.This(() => "Query not yet initialized. Delaying to give running initialization a chance to finish").Trace();
 				Thread.Sleep(500);
-				query = e.QueryCustomization.ToString();
 			}
+			query = e.QueryCustomization.ToString();
 
 			// Parameters are read by reflection from an instance field named QueryParameters,
 			// public or not; if the field is missing or holds no Parameters, an empty set is used
