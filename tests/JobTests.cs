@@ -130,7 +130,9 @@ public class JobTests
 		using var container = Build();
 		await StoreOrders(container, 2);
 
-		Assert.Equal(0, new QueryFactory<Order>(container.Resolve<IRavenSessionProvider>()).Create(orders => orders, 3).Count);
+		var count = new QueryFactory<Order>(container.Resolve<IRavenSessionProvider>()).Create(orders => orders, 3).Count;
+
+		Assert.Equal(0, count);
 	}
 
 	[Fact]
