@@ -2,7 +2,7 @@
  * Lets Newtonsoft.Json store F# lists as plain JSON arrays and read them back. On write, a
  * non-null list is turned into an array before being serialized. On read, the JSON is first
  * deserialized into a List<T> of the element type, and OfSeq is then invoked by reflection to
- * build the F# list.
+ * build the F# list; JSON null, as written for a null list, is read back as null.
  */
 using System;
 using System.Collections.Generic;
@@ -42,7 +42,7 @@ namespace Lantenix.Common.RavenDb
             // A List<T> is used as the intermediate because OfSeq accepts any sequence.
             var list = serializer.Deserialize(reader, typeof(List<>).MakeGenericType(elementType));
 
-            return convert.Invoke(null, new[] { list });
+            return list == null ? null : convert.Invoke(null, new[] { list });
 
         }
 

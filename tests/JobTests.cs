@@ -57,6 +57,7 @@ public class JobTests
 		Assert.Equal("[1,2,3]", json);
 		Assert.Equal(ListModule.OfArray(new[] { 1, 2, 3 }), JsonConvert.DeserializeObject<FSharpList<int>>(json, new FSharpListConverter()));
 		Assert.Equal("null", JsonConvert.SerializeObject((FSharpList<int>)null, new FSharpListConverter()));
+		Assert.Null(JsonConvert.DeserializeObject<FSharpList<int>>("null", new FSharpListConverter()));
 	}
 
 	[Fact]
