@@ -188,7 +188,6 @@ public class RavenDbDocumentStore : IDocumentStore
 	{
 		_log.This(() =>
 		{
-			string query = null;
 			// The query operation may still be under construction when the event fires; this
 			// blocks the querying thread in 500 ms steps until it exists, then reads the query
 			// text.
@@ -197,7 +196,7 @@ public class RavenDbDocumentStore : IDocumentStore
 				_log.This(() => "Query not yet initialized. Delaying to give running initialization a chance to finish").Trace();
 				Thread.Sleep(500);
 			}
-			query = e.QueryCustomization.ToString();
+			var query = e.QueryCustomization.ToString();
 
 			// Parameters are read by reflection from an instance field named QueryParameters,
 			// public or not; if the field is missing or holds no Parameters, an empty set is used
@@ -209,10 +208,10 @@ public class RavenDbDocumentStore : IDocumentStore
 				
 			// Replaces each $name with its value, so "where Age > $p0" with p0 = 30 becomes "where
 			// Age > 30".
-			var explanations = parameters.Aggregate(query ?? string.Empty,
+			var queryWithValues = parameters.Aggregate(query ?? string.Empty,
 				(previous, pair) => previous.Replace($"${pair.Key}", $"{pair.Value}"));
 			
-			return $"Executing query: {explanations}";
+			return $"Executing query: {queryWithValues}";
 		}).Debug();
 	}
 		
