@@ -28,7 +28,7 @@ namespace Lantenix.Common.RavenDb
 
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
         {
-            serializer.Serialize(writer, value.IfNullReturn(() => value).Else(nonNullValue => (object)Enumerable.ToArray((dynamic)nonNullValue)));
+            serializer.Serialize(writer, value.IfNullReturn(() => value).Else(nonNullValue => Enumerable.ToArray((dynamic)nonNullValue)));
         }
 
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
